@@ -1,0 +1,13 @@
+namespace Pelleno.CodeIntelligence.EngineProtocol;
+
+public interface IEngineOp
+{
+    string Name { get; }
+
+    EngineGate Gate { get; }
+
+    /// <summary>
+    /// Whether the operation is sent again after the engine host is restarted.
+    /// </summary>
+    bool ReplayOnRestart { get; }
+}

@@ -1,0 +1,6 @@
+namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
+
+/// <summary>
+///     The MCP command-line path.
+/// </summary>
+public sealed record McpCliPathView(string Path);

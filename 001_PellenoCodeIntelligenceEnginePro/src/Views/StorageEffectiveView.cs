@@ -1,0 +1,10 @@
+using Pelleno.CodeIntelligence.EngineProtocol.Views.Json;
+
+namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
+
+/// <summary>
+/// Resultado do método `storage.set` — paths efetivos depois do apply.
+/// </summary>
+public sealed record StorageEffectiveView(
+    [property: JsonName("root")] string? Root,
+    [property: JsonName("temp")] string? Temp);

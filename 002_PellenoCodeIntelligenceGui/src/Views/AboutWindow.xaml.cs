@@ -1,0 +1,32 @@
+using System.Reflection;
+using System.Windows;
+using System.Windows.Navigation;
+using Pelleno.CodeIntelligence.Gui;
+
+namespace Pelleno.CodeIntelligence.Gui.Views;
+
+public partial class AboutWindow : Window
+{
+    public AboutWindow()
+    {
+        InitializeComponent();
+        // The null-forgiving operator assumes the executing assembly always carries a version.
+        Version version = Assembly.GetExecutingAssembly().GetName().Version!;
+        VersionText.Text = "Version " + VersionDisplay.ThreePart(version);
+        HomepageLink.NavigateUri = new Uri(VersionWindow.HomepageUrl);
+        // Only the host is displayed, while the link keeps the full homepage address.
+        HomepageText.Text = new Uri(VersionWindow.HomepageUrl).Host;
+        EmailLink.NavigateUri = new Uri("mailto:" + VersionWindow.SupportEmail);
+        EmailText.Text = VersionWindow.SupportEmail;
+    }
+
+    private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
+    {
+        string what = e.Uri.Scheme == "mailto" ? "your email client" : "the homepage";
+        ShellLauncher.TryOpen(this, e.Uri.AbsoluteUri, what);
+        // Marked handled so WPF does not also try to navigate to the URI itself.
+        e.Handled = true;
+    }
+
+    private void Ok_Click(object sender, RoutedEventArgs e) => Close();
+}

@@ -1,5 +1,4 @@
 namespace Pelleno.CodeIntelligence.EngineProtocol;
-public enum EngineGateKind { None, Licensed, Entitled }
 /// <summary>
 /// Entitlement is set only through Entitled; None and Licensed leave it null. Record equality
 /// compares both fields.

@@ -63,7 +63,7 @@ public static class EngineOps
     public static readonly EngineOp<EmptyArgs, int> SettingsMaxRecentProjects = new(
         "settings.maxRecentProjects", Json.EmptyArgs, Json.Int32, EngineGate.None);
     public static readonly EngineOp<SettingsFileArgs, EmptyResult> StorageApply = new(
-        "storage.apply", Json.SettingsFileArgs, Json.EmptyResult, EngineGate.None, HasSideEffects: true);
+        "storage.apply", Json.SettingsFileArgs, Json.EmptyResult, EngineGate.None, ReplayOnRestart: true);
     public static readonly EngineOp<StorageDescribeArgs, StorageEffectiveView> StorageDescribeEffective = new(
         "storage.describeEffective", Json.StorageDescribeArgs, Json.StorageEffectiveView, EngineGate.None);
     public static readonly EngineOp<EmptyArgs, bool> CredentialsIsSupported = new(
@@ -91,7 +91,7 @@ public static class EngineOps
     /// row.
     /// </summary>
     public static readonly EngineOp<ProjectSelectArgs, ProjectView> ProjectSelect = new(
-        "project.select", Json.ProjectSelectArgs, Json.ProjectView, EngineGate.None, HasSideEffects: true);
+        "project.select", Json.ProjectSelectArgs, Json.ProjectView, EngineGate.None, ReplayOnRestart: true);
     public static readonly EngineOp<ProjectReloadArgs, ProjectConfigResultView> ProjectReloadConfig = new(
         "project.reloadConfig", Json.ProjectReloadArgs, Json.ProjectConfigResultView, EngineGate.None);
     public static readonly EngineOp<EmptyArgs, EmptyResult> ProjectClose = new(

@@ -1,4 +1,4 @@
-using Pelleno.CodeIntelligence.EngineProtocol.Views.Json;
+using JsonName = System.Text.Json.Serialization.JsonPropertyNameAttribute;
 
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Pelleno.CodeIntelligence.JsonRpcStdio;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// <summary>
 /// TrialDays is nullable, so a result can carry no trial length at all; callers should read IsOk

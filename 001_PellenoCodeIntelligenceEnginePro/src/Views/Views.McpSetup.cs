@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Pelleno.CodeIntelligence.JsonRpcStdio;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// <summary>
 /// Both roots are plain path strings; the record itself performs no checks on them.

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Pelleno.CodeIntelligence.JsonRpcStdio;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// <summary>
 /// Saved settings arrive as strings, while the returned view carries parsed integers.

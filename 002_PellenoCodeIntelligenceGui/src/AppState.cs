@@ -166,7 +166,7 @@ public static class AppState
     }
 
     /// <summary>Async form of <see cref="TryOpenExternalSweep"/> that does not block the UI thread on the engine's work.</summary>
-    public static async Task<(bool Opened, string? Problem)> TryOpenExternalSweepAsync(string registersRootOrArchive, string cacheRoot, string? repoRoot = null)
+    public static async Task<(bool Opened, string? Problem)> TryOpenExternalSweepAsync(string registersRootOrArchive, string? cacheRoot = null, string? repoRoot = null)
     {
         OpenExternalSweepView opened = await Project.OpenExternalSweepAsync(registersRootOrArchive, cacheRoot, repoRoot ?? ResolvedConfig?.RepoRoot ?? ProjectRoot);
         return (AdoptExternalSweep(opened), opened.Problem);

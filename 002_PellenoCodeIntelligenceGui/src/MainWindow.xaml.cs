@@ -274,10 +274,10 @@ public partial class MainWindow : Window
             // Task.Run moves any synchronous part of ValidateAsync off the UI thread. The
             // continuation comes back to the UI thread, so the log and refresh that follow are
             // safe.
-            var result = await Task.Run(() => EngineApi.Licence.ValidateAsync());
-            // Any status other than Ok is silently ignored by design. Only the exception path is
+            var result = await Task.Run(() => EngineApi.Licence.ValidateAsync(60));
+            // Any status other than Validated is silently ignored by design. Only the exception path is
             // logged.
-            if (result.Status != EngineProtocol.Views.PartnerValidationStatusView.Ok)
+            if (result.Status != EngineProtocol.Views.PartnerValidationStatusView.Validated)
             {
                 return;
             }
@@ -327,9 +327,9 @@ public partial class MainWindow : Window
         // but the whole point of a check like this is that it identifies what is running -- keep it
         // on the assembly that is certainly the one whose Version this returns.
         var current = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0, 0);
-        var result = await EngineApi.Updates.CheckAsync(current);
+        var result = await EngineApi.Updates.CheckAsync(current, 60);
 
-        if (result.Status == EngineProtocol.Views.UpdateCheckStatusView.Available)
+        if (result.Status == EngineProtocol.Views.UpdateCheckStatusView.UpdateAvailable)
         {
             // A version someone chose "don't remind me" on stays silent at startup. Manual checks
             // always show it regardless -- that is an explicit request for news.
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
             return; // nags no one when things are fine.
         }
 
-        if (result.Status == EngineProtocol.Views.UpdateCheckStatusView.NoUpdate)
+        if (result.Status == EngineProtocol.Views.UpdateCheckStatusView.UpToDate)
         {
             MessageBox.Show(this, "You're running the latest version.", "Check for Updates",
                 MessageBoxButton.OK, MessageBoxImage.Information);

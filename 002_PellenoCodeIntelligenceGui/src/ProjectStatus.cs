@@ -1,3 +1,4 @@
+using System.IO;
 using Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 namespace Pelleno.CodeIntelligence.Gui;

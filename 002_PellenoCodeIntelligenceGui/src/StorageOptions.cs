@@ -73,7 +73,7 @@ public static class StorageOptions
     /// </summary>
     public static (string? Root, string? Temp) DescribeEffective(string? root, string? temp, Dictionary<string, string>? variables = null)
     {
-        StorageEffectiveView view = EngineApi.Storage.DescribeEffective(root, temp, variables);
+        StorageEffectiveView view = EngineApi.Storage.DescribeEffective(root, temp, variables, null);
         return (view.Root, view.Temp);
     }
 

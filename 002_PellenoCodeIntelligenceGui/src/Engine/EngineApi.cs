@@ -139,7 +139,7 @@ internal static class EngineApi
 
         /// <summary>Streams a GUI installer download and verifies the feed's sha256 digest —
         /// the hash event is the first envelope's progress. The host runs the download timeout
-        /// (spec §5.4.3 / A1); <paramref name="ct"/> cancels it: <see cref="DownloadUpdateStatusView.Canceled"/>,
+        /// (spec §5.4.3 / A1); <paramref name="ct"/> cancels it: <see cref="DownloadUpdateStatusView.Cancelled"/>,
         /// never a mid-cancel failure (N18, M8.B4).</summary>
         public static async Task<DownloadUpdateResultView> DownloadAsync(
             UpdateInfoView update, string destPath,
@@ -157,9 +157,9 @@ internal static class EngineApi
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // A caller-driven cancel resolves to a Canceled result with no payload instead of
+                // A caller-driven cancel resolves to a Cancelled result with no payload instead of
                 // throwing, so the download UI can treat cancel as a normal outcome.
-                return new DownloadUpdateResultView(DownloadUpdateStatusView.Canceled, null);
+                return new DownloadUpdateResultView(DownloadUpdateStatusView.Cancelled, null);
             }
         }
 

@@ -13,11 +13,11 @@ public partial class AboutWindow : Window
         // The null-forgiving operator assumes the executing assembly always carries a version.
         Version version = Assembly.GetExecutingAssembly().GetName().Version!;
         VersionText.Text = "Version " + VersionDisplay.ThreePart(version);
-        HomepageLink.NavigateUri = new Uri(VersionWindow.HomepageUrl);
+        HomepageLink.NavigateUri = new Uri(ContactDetails.Homepage);
         // Only the host is displayed, while the link keeps the full homepage address.
-        HomepageText.Text = new Uri(VersionWindow.HomepageUrl).Host;
-        EmailLink.NavigateUri = new Uri("mailto:" + VersionWindow.SupportEmail);
-        EmailText.Text = VersionWindow.SupportEmail;
+        HomepageText.Text = new Uri(ContactDetails.Homepage).Host;
+        EmailLink.NavigateUri = new Uri("mailto:" + ContactDetails.Email);
+        EmailText.Text = ContactDetails.Email;
     }
 
     private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

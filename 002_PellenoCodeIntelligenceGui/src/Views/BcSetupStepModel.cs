@@ -145,7 +145,7 @@ internal sealed class BcSetupStepModel : IDisposable
         // The check happens after clearing results, so a stale attempt leaves no old written path
         // showing beside the error.
         if (!CanWrite)
-            return Fail(new BcSetupErrorView(StalePreviewMessage));
+            return Fail(new BcSetupErrorView(StalePreviewMessage, 0));
         var view = await EngineHostClient.Shared.CallAsync<BcSetupWriteArgs, BcSetupWriteView>(
             EngineOps.BcSetupWrite,
             new BcSetupWriteArgs(Trimmed(Version), Trimmed(Country), feedUrls, Trimmed(ExtensionsPath), Trimmed(MicrosoftApps), Trimmed(ExportDate), projectRoot, Trimmed(OutputPath)),

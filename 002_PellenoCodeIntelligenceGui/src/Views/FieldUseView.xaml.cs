@@ -71,7 +71,7 @@ public partial class FieldUseView : UserControl, IToolTabContent
             // Refill the picker on a refresh or while it is still empty; the requested table is kept only while the picker still lists it.
             if (refreshPicker || TableCombo.Items.Count == 0)
             {
-                var setup = await EngineApi.Tools.SetupFieldUseAsync(registersRoot!, AppState.ProjectRoot!);
+                var setup = await EngineApi.Tools.SetupFieldUseAsync(registersRoot!, AppState.ProjectRoot!, "");
                 // A null or non-numeric table requests no selection.
                 int? selected = int.TryParse(table, out var wanted) ? wanted : null;
                 FillPicker(setup.Tables, selected);
@@ -81,7 +81,7 @@ public partial class FieldUseView : UserControl, IToolTabContent
                 if (setup.Status != "tables" || table is null)
                 {
                     // Not readable, no tables, or no table to load: the status lines say why.
-                    StatusText.Text = FieldUseLines.Status(setup, darValueKnown: true);
+                    StatusText.Text = FieldUseLines.Status(setup, hasSweep: true);
                     return;
                 }
             }
@@ -90,7 +90,7 @@ public partial class FieldUseView : UserControl, IToolTabContent
             // that table's field use.
             view = await EngineApi.Tools.SetupFieldUseAsync(registersRoot!, AppState.ProjectRoot!, table);
 
-            StatusText.Text = FieldUseLines.Status(view, darValueKnown: true);
+            StatusText.Text = FieldUseLines.Status(view, hasSweep: true);
 
             // Any status other than "shown" leaves the list collapsed, as set above.
             if (view.Status == "shown")
@@ -142,6 +142,3 @@ public partial class FieldUseView : UserControl, IToolTabContent
         public override string ToString() => Label;
     }
 }
-
-/// <summary>One row of the field-use list.</summary>
-internal sealed record FieldUseRow(string No, string Field, string App, string Code, string WhereUsed);

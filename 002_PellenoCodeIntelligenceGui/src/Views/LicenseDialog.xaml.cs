@@ -177,7 +177,7 @@ public partial class LicenseDialog : Window
             PartnerValidationView licence = await EngineApi.Licence.ValidateAsync(60);
             switch (licence.Status)
             {
-                case PartnerValidationStatusView.Valid:
+                case PartnerValidationStatusView.Validated:
                     // Check is read again after validation to tell a trial licence from an issued
                     // one for the message.
                     var held = EngineApi.Licence.Check();
@@ -188,7 +188,7 @@ public partial class LicenseDialog : Window
                         isError: false);
                     AppLog.Info($"Signed in as {email} -- session license cached.");
                     break;
-                case PartnerValidationStatusView.Unavailable:
+                case PartnerValidationStatusView.Offline:
                     // Enrolled, but the server could not be reached for the licence.
                     ShowActivationMessage(
                         "Signed in, but couldn't reach the licensing server -- it'll fetch a licence when you're back online.",

@@ -130,7 +130,7 @@ public partial class UpdateAvailableWindow : Window
             return;
         }
 
-        if (result.Status == DownloadUpdateStatusView.ChecksumMismatch)
+        if (result.Status == DownloadUpdateStatusView.HashMismatch)
         {
             AppLog.Warn($"Update v{_update.Version} did not match its published checksum and was discarded.");
             EndDownload("Downloaded file did not match the expected checksum -- aborted for safety. Try again, or download manually from your account page.", updateButtonText: "Retry");

@@ -87,8 +87,8 @@ public static class EngineOps
     /// <summary>
     /// Opens (selects) a project. Carries a deliberate side effect: the engine sets its selected project — state the
     /// owner must observe in a separate process via <c>currentProject</c>, which the cold-per-operation
-    /// <c>conformance host project-select</c> method deliberately omits; hence the flag marking it out of that parity
-    /// row.
+    /// <c>conformance host project-select</c> method deliberately omits; hence the flag that replays it after an engine
+    /// restart, so the new engine holds the same selection.
     /// </summary>
     public static readonly EngineOp<ProjectSelectArgs, ProjectView> ProjectSelect = new(
         "project.select", Json.ProjectSelectArgs, Json.ProjectView, EngineGate.None, ReplayOnRestart: true);

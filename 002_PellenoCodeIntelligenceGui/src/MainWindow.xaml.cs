@@ -553,8 +553,6 @@ public partial class MainWindow : Window
             }
             else if (IsShownInLog(entry))
             {
-                // No newline is added after RenderLog's joined text, so the first append after a
-                // re-render runs onto the last line. That is visible but harmless.
                 LogTextBox.AppendText(entry.Text + Environment.NewLine);
                 LogTextBox.ScrollToEnd();
             }
@@ -584,8 +582,9 @@ public partial class MainWindow : Window
     {
         // A full rebuild is needed whenever the filter changes, because appended text cannot be
         // filtered in place.
-        LogTextBox.Text = string.Join(Environment.NewLine,
-            _logEntries.Where(IsShownInLog).Select(e => e.Text));
+        // Each entry ends with a newline, as appended ones do, so the next append starts its own line.
+        LogTextBox.Text = string.Concat(
+            _logEntries.Where(IsShownInLog).Select(e => e.Text + Environment.NewLine));
         LogTextBox.ScrollToEnd();
     }
 
@@ -809,7 +808,7 @@ public partial class MainWindow : Window
         }
 
         var unpackWarning = EngineApi.Project.UnpackSettingWarning(pathOrArchive);
-        if (unpackWarning is not null)
+        if (!string.IsNullOrEmpty(unpackWarning))
         {
             AppLog.Warn(unpackWarning);
         }

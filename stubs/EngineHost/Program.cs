@@ -1,8 +1,7 @@
 // A stand-in for the Pelleno engine host, which analyses Business Central projects and is not in
 // this repository. It speaks the host's NDJSON protocol so the GUI's own code runs every path, and
 // answers each op plainly from its arguments and the files they name: it analyses nothing, and it
-// holds and takes no licence, so every gated op is refused. ../shared/ENGINE-STANDIN.md says what
-// each op answers.
+// holds and takes no licence, so every gated op is refused.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -219,7 +218,7 @@ internal sealed class Host
             McpConfig("VS Code / GitHub Copilot", Path.Combine(a.ProjectRoot, ".vscode"), "mcp.json", "servers", a),
         ]));
         On(EngineOps.McpSetupFolderFor, a => new McpFolderView(Path.IsPathFullyQualified(a.Path)
-            ? Path.GetDirectoryName(a.Path) + Path.DirectorySeparatorChar : ""));
+            ? Path.TrimEndingDirectorySeparator(Path.GetFullPath(a.Path)) + Path.DirectorySeparatorChar : ""));
         On(EngineOps.McpSetupWithholding, _ => new WithholdingLinesView([""], false));
 
         On(EngineOps.PathsForProject, a => ForProject(a.ProjectIdentity ?? throw new ArgumentException("No project identity was given.")));
@@ -239,9 +238,14 @@ internal sealed class Host
             : new ProjectConfigResultView(null, null!));
         On(EngineOps.ProjectClose, _ => new EmptyResult());
         On(EngineOps.ProjectOpenExternalSweep, OpenExternalSweep);
-        On(EngineOps.ProjectBaselinePanel, a => a.Bc.Version is null && a.Bc.Base is null
-            ? $"No BC baseline is pinned for {a.ConfigDir}."
-            : $"BC baseline for {a.ConfigDir}: version {a.Bc.Version ?? "(not set)"}, base {a.Bc.Base ?? "(not set)"}.");
+        On(EngineOps.ProjectBaselinePanel, a =>
+        {
+            // Without a pelleno.config.json the GUI sends no Bc (nothing pinned) and no ConfigDir to name.
+            var where = a.ConfigDir is null ? "" : $" for {a.ConfigDir}";
+            return a.Bc is not { } bc || bc.Version is null && bc.Base is null
+                ? $"No BC baseline is pinned{where}."
+                : $"BC baseline{where}: version {bc.Version ?? "(not set)"}, base {bc.Base ?? "(not set)"}.";
+        });
         On(EngineOps.ProjectForget, ForgetAsync);
         On(EngineOps.ProjectStoredSetupSweeps, _ => new StoredSetupSweepsView([]));
         On(EngineOps.ArchiveUnpackSettingWarning, _ => new TextView(""));
@@ -410,7 +414,8 @@ internal sealed class Host
         var server = new JsonObject
         {
             ["command"] = Environment.ProcessPath,
-            ["args"] = new JsonArray("mcp", a.ProjectRoot, a.RegistersRoot),
+            // No registers root is open unless an external sweep is, and then it is left out.
+            ["args"] = a.RegistersRoot is null ? new JsonArray("mcp", a.ProjectRoot) : new JsonArray("mcp", a.ProjectRoot, a.RegistersRoot),
         };
         var json = new JsonObject { [rootKey] = new JsonObject { ["pelleno"] = server } }
             .ToJsonString(new JsonSerializerOptions { WriteIndented = true });

@@ -76,9 +76,9 @@ public partial class McpSetupWindow : Window
             _ = FillWithholdingAsync(withholdingBox, registersRoot, projectRoot);
         }
 
-        // A null result means the snippets Build produces fall back to the bare command name,
+        // An empty result means the snippets Build produces fall back to the bare command name,
         // which this note explains.
-        if (EngineApi.McpSetup.TryResolveCliPath() == null)
+        if (string.IsNullOrEmpty(EngineApi.McpSetup.TryResolveCliPath()))
         {
             SnippetPanel.Children.Add(new TextBlock
             {

@@ -411,12 +411,10 @@ internal sealed class Host
 
     private static McpClientConfigView McpConfig(string client, string directory, string fileName, string rootKey, McpSetupBuildArgs a)
     {
-        var server = new JsonObject
-        {
-            ["command"] = Environment.ProcessPath,
-            // No registers root is open unless an external sweep is, and then it is left out.
-            ["args"] = a.RegistersRoot is null ? new JsonArray("mcp", a.ProjectRoot) : new JsonArray("mcp", a.ProjectRoot, a.RegistersRoot),
-        };
+        var args = new JsonArray("mcp", a.ProjectRoot);
+        // The registers root is null unless an external sweep is open, and a null one is left out.
+        if (a.RegistersRoot is not null) args.Add(a.RegistersRoot);
+        var server = new JsonObject { ["command"] = Environment.ProcessPath, ["args"] = args };
         var json = new JsonObject { [rootKey] = new JsonObject { ["pelleno"] = server } }
             .ToJsonString(new JsonSerializerOptions { WriteIndented = true });
         return new McpClientConfigView(client, fileName, directory, json, Path.Combine(directory, fileName));

@@ -39,7 +39,7 @@ internal static class DiagnosticFiles
             System.IO.Directory.CreateDirectory(DiagnosticFiles.Directory);
             // The invariant culture keeps the timestamp digits and calendar the same under every
             // locale.
-            string path = Path.Combine(DiagnosticFiles.Directory, $"{prefix}-{DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)}.log");
+            string path = Path.Combine(DiagnosticFiles.Directory, $"{prefix}-{DateTime.Now.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture)}.log");
             // The round-trip "o" timestamp inside the file records the local offset, which the
             // file name lacks.
             File.WriteAllText(path, $"{DateTime.Now:o}  {contents}{Environment.NewLine}");

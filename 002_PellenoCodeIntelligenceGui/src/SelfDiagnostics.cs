@@ -130,7 +130,7 @@ public static class SelfDiagnostics
     /// <summary>What the process has accrued so far, per thread and all together.</summary>
     internal static Sample Capture()
     {
-        Process self = Process.GetCurrentProcess();
+        using Process self = Process.GetCurrentProcess();
         // A thread that has exited while the list is walked throws when asked, and that is not worth the whole sample.
         var perThread = new Dictionary<uint, TimeSpan>();
         var state = new Dictionary<uint, string>();

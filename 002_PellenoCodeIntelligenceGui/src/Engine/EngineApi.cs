@@ -476,7 +476,8 @@ internal static class EngineApi
         /// channel 'report' event before the response.</summary>
         public static Task<StalenessReportView> CheckStalenessAsync(string registersRoot, string projectRoot) =>
             Host.CallAsync<StalenessCheckArgs, StalenessReportView>(
-                EngineOps.StalenessCheck, new StalenessCheckArgs(registersRoot, projectRoot));
+                EngineOps.StalenessCheck, new StalenessCheckArgs(registersRoot, projectRoot),
+                new CallSink(static line => AppLog.Info(line)));
 
         /// <summary>Handoff form-open contract (enforcement spec §4.9, §6.4):
         /// one cheap hash pass recomputing live CodeUnit SourceHash values,

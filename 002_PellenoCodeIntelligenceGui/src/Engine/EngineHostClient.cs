@@ -220,9 +220,9 @@ internal sealed class EngineHostClient : IDisposable
         {
             throw new EngineHostUnavailableException(e.Message);
         }
-        catch (InvalidOperationException e)
+        catch (Exception e) when (e is InvalidOperationException or JsonException)
         {
-            // A malformed hello answer.
+            // A malformed hello answer, or one whose shape is not a hello result.
             throw new EngineHostUnavailableException($"{e.Message} Reinstall Pelleno Code Intelligence.");
         }
         // Protocol 1 is the only one this client speaks; a missing answer is treated as a mismatch

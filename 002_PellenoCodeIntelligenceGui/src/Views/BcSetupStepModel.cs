@@ -113,6 +113,8 @@ internal sealed class BcSetupStepModel : IDisposable
         WrittenLine = null;
         WrittenPath = null;
         AgeAdvice = null;
+        // The key is taken before the call, so an edit made while it runs leaves CanWrite false.
+        string builtFrom = InputKey();
         var view = await EngineHostClient.Shared.CallAsync<BcSetupBuildArgs, BcSetupPreviewView>(
             EngineOps.BcSetupPreview,
             new BcSetupBuildArgs(Trimmed(Version), Trimmed(Country), feedUrls, Trimmed(ExtensionsPath), Trimmed(MicrosoftApps), Trimmed(ExportDate)),
@@ -129,9 +131,8 @@ internal sealed class BcSetupStepModel : IDisposable
         Apps = view.Apps;
         Notes = view.Notes;
         _previewed = true;
-        // The key is taken after a successful preview; CanWrite compares it with the current
-        // inputs on each read.
-        _builtFrom = InputKey();
+        // CanWrite compares this key with the current inputs on each read.
+        _builtFrom = builtFrom;
         return true;
     }
 

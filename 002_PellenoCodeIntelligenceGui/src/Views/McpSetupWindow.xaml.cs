@@ -267,6 +267,8 @@ public partial class McpSetupWindow : Window
                 // raises when another process holds the clipboard.
                 Clipboard.SetText(cfg.Json);
                 copiedText.Text = "Copied.";
+                // An earlier failure may have left the label red.
+                copiedText.Foreground = Brushes.DarkGreen;
             }
             catch (System.Runtime.InteropServices.ExternalException)
             {

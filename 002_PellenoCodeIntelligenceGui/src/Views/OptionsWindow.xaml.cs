@@ -217,11 +217,11 @@ public partial class OptionsWindow : Window
     {
         // Paths compare case-insensitively, so the same folder typed with different casing is not
         // added twice.
-        if (DependencySourcesList.Items.Cast<string>().Any(p =>
-                string.Equals(p, path, StringComparison.OrdinalIgnoreCase)))
+        if (DependencySourcesList.Items.Cast<string>().FirstOrDefault(p =>
+                string.Equals(p, path, StringComparison.OrdinalIgnoreCase)) is { } existing)
         {
             // Already there; select it rather than adding a duplicate.
-            DependencySourcesList.SelectedItem = path;
+            DependencySourcesList.SelectedItem = existing;
             return;
         }
 

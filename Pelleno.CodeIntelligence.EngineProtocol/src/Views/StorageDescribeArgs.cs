@@ -1,4 +1,4 @@
-using JsonName = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
@@ -6,7 +6,7 @@ namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// Retorno de `storage.describe`, usado para montar a tela Storage.
 /// </summary>
 public sealed record StorageDescribeArgs(
-    [property: JsonName("root")]         string? Root,
-    [property: JsonName("temp")]         string? Temp,
-    [property: JsonName("variables")]    Dictionary<string, string>? Variables,
-    [property: JsonName("config_layer")] StorageLayerView? ConfigLayer);
+    [property: JsonPropertyName("root")]         string? Root,
+    [property: JsonPropertyName("temp")]         string? Temp,
+    [property: JsonPropertyName("variables")]    Dictionary<string, string>? Variables,
+    [property: JsonPropertyName("config_layer")] StorageLayerView? ConfigLayer);

@@ -1,4 +1,4 @@
-using JsonName = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
@@ -6,5 +6,5 @@ namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// Resultado do método `storage.set` — paths efetivos depois do apply.
 /// </summary>
 public sealed record StorageEffectiveView(
-    [property: JsonName("root")] string? Root,
-    [property: JsonName("temp")] string? Temp);
+    [property: JsonPropertyName("root")] string? Root,
+    [property: JsonPropertyName("temp")] string? Temp);

@@ -1,4 +1,4 @@
-using JsonName = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
@@ -6,8 +6,8 @@ namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// Storage layer mirror recortado pelos campos que a TUI realmente renderiza.
 /// </summary>
 public sealed record StorageLayerView(
-    [property: JsonName("root")]     string? Root,
-    [property: JsonName("temp")]     string? Temp,
-    [property: JsonName("warn_gb")]  double? WarnFreeGb,
-    [property: JsonName("refuse_gb")] double? RefuseFreeGb,
-    [property: JsonName("origin")]   string? Origin);
+    [property: JsonPropertyName("root")]     string? Root,
+    [property: JsonPropertyName("temp")]     string? Temp,
+    [property: JsonPropertyName("warn_gb")]  double? WarnFreeGb,
+    [property: JsonPropertyName("refuse_gb")] double? RefuseFreeGb,
+    [property: JsonPropertyName("origin")]   string? Origin);

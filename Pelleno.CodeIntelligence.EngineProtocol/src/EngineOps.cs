@@ -4,7 +4,7 @@ namespace Pelleno.CodeIntelligence.EngineProtocol;
 
 /// <summary>
 /// Canonical table of engine operations — names, typed argument / result schemas and entitlement gates (host ↔ engine
-/// contract §6). One op per host capability: hosts catalog-drive their surfaces from a stock client over this set, so
+/// contract). One op per host capability: hosts catalog-drive their surfaces from a stock client over this set, so
 /// the shared client round-trips (and <c>conformance</c> fixtures) cover every operation. Only the portable
 /// doctrine-families and the deterministic runner charges are gated; host UI tooling — CLAUDE.md work,
 /// <c>explain diagram</c> and the actions playground — stays a host concern and is not an operation.

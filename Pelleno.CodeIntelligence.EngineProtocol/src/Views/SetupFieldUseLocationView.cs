@@ -10,7 +10,7 @@ namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// <see cref="AppName" /> and <see cref="ObjectKind" /> qualify the object
 /// reference close to a referencing app: object ids are namespace-partial,
 /// so a cross-app page reference is <c>Page "Standard Sales Quote"
-/// (page 1304)</c> only together with its app (#116).
+/// (page 1304)</c> only together with its app.
 /// </para>
 /// </summary>
 public sealed record SetupFieldUseLocationView(

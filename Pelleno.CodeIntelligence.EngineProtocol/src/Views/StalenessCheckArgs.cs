@@ -7,8 +7,7 @@ namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// receipts under <c>RegistersRoot/setup</c> against the project roots named by
 /// <c>app.json</c>. Either field omitted means no staleness comparison — the
 /// engine cannot reconstruct the consumer's project pairing from a registers
-/// artifact alone ([ADR-0182](../../../../../../docs/decisions/0182-setup-view-native-ingestion-absorbs-fieldusefacts-post-processing.md)
-/// §Staleness mechanism).
+/// artifact alone.
 /// </summary>
 public sealed record StalenessCheckArgs(
     string RegistersRoot,

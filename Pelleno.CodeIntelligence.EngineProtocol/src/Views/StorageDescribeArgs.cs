@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 /// <summary>
-/// Retorno de `storage.describe`, usado para montar a tela Storage.
+/// Arguments of `storage.describeEffective`: the folders as typed, for the Storage screen.
 /// </summary>
 public sealed record StorageDescribeArgs(
     [property: JsonPropertyName("root")]         string? Root,

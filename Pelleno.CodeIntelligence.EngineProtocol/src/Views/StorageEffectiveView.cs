@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 /// <summary>
-/// Resultado do método `storage.set` — paths efetivos depois do apply.
+/// Result of `storage.describeEffective`: the paths in effect after an apply.
 /// </summary>
 public sealed record StorageEffectiveView(
     [property: JsonPropertyName("root")] string? Root,

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 /// <summary>
-/// Storage layer mirror recortado pelos campos que a TUI realmente renderiza.
+/// A storage layer, cut down to the fields the screen actually shows.
 /// </summary>
 public sealed record StorageLayerView(
     [property: JsonPropertyName("root")]     string? Root,

@@ -3,23 +3,22 @@ using System.Text.Json.Serialization;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 /// <summary>
-/// Tipamento único dos argumentos de leitura do PV-SWEEP — consome a fonte
-/// canônica `sweep.prepare`.
+/// The one typed form of the arguments of `sweep.prepare`.
 /// </summary>
 public sealed record SweepPrepareArgs(
     [property: JsonPropertyName("project_root")]         string? ProjectRoot,
     [property: JsonPropertyName("extracted_source_dir")] string? ExtractedSourceDir);
 
 /// <summary>
-/// Linha tipada de log do plano. O nível do log chega à UI junto com o texto,
-/// sem heurística no receptor.
+/// One typed log line of the plan. Its level reaches the UI with the text, so
+/// the receiver does not guess it.
 /// </summary>
 public sealed record SweepLogLineView(
     [property: JsonPropertyName("level")] string? Level,
     [property: JsonPropertyName("text")]  string? Text);
 
 /// <summary>
-/// Plano retornado por `sweep.prepare`.
+/// The plan `sweep.prepare` returns.
 /// </summary>
 public sealed record SweepPlanView(
     [property: JsonPropertyName("bc_setup_error")]     string? BcSetupError,
@@ -28,13 +27,13 @@ public sealed record SweepPlanView(
     [property: JsonPropertyName("log_lines")]          IReadOnlyList<SweepLogLineView>? LogLines);
 
 /// <summary>
-/// Argumento de `sweep.run(plan_id)`. Reutiliza o plano produzido por `sweep.prepare`.
+/// The argument of `sweep.run(plan_id)`: it reuses the plan `sweep.prepare` produced.
 /// </summary>
 public sealed record SweepRunArgs(
     [property: JsonPropertyName("plan_id")] string? PlanId);
 
 /// <summary>
-/// Resultado de `sweep.run`.
+/// The result of `sweep.run`.
 /// </summary>
 public sealed record SweepRunResultView(
     [property: JsonPropertyName("scope_refusal")] string? ScopeRefusal);

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 namespace Pelleno.CodeIntelligence.EngineProtocol;
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Text.Encodings.Web;
-using System.Text.Json;
-
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 /// <summary>Wire arguments for GUI BC setup initialization.</summary>

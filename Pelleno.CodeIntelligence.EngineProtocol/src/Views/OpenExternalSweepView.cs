@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using System.Collections.Immutable;
-using System.Text.Json.Serialization;
-
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 /// <summary>The outcome of sweeping the external-project registers library.</summary>

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// <summary>
 /// TrialDays is nullable, so a result can carry no trial length at all; callers should read IsOk

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// <summary>
 /// Both roots are plain path strings; the record itself performs no checks on them.

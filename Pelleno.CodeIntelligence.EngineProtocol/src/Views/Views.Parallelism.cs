@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 namespace Pelleno.CodeIntelligence.EngineProtocol.Views;
 /// <summary>
 /// Saved settings arrive as strings, while the returned view carries parsed integers.

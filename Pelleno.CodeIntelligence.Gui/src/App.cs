@@ -157,7 +157,7 @@ public class App : System.Windows.Application
         ProcessStartInfo startInfo = new(childPath) { UseShellExecute = false };
         // --headless always comes first and the user's arguments follow in order. ArgumentList
         // quotes each element, so values containing spaces survive.
-        startInfo.ArgumentList.Add("--headless");
+        startInfo.ArgumentList.Add(EngineProtocol.EngineProtocol.HeadlessArg);
         foreach (string arg in args) startInfo.ArgumentList.Add(arg);
         try
         {

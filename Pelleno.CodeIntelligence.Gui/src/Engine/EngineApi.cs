@@ -31,10 +31,10 @@ internal static class EngineApi
         // lost for an unrecognized level.
         switch (level)
         {
-            case "warn":
+            case HostLogLevels.Warn:
                 AppLog.Warn(text);
                 return;
-            case "error":
+            case HostLogLevels.Error:
                 AppLog.Error(text);
                 return;
             default:
@@ -130,7 +130,7 @@ internal static class EngineApi
         public static Task<UpdateCheckView> CheckAsync(Version currentVersion, int timeoutSeconds) =>
             Host.CallAsync<UpdateCheckArgs, UpdateCheckView>(
                 EngineOps.UpdateCheck,
-                new UpdateCheckArgs("gui", currentVersion.ToString(), timeoutSeconds));
+                new UpdateCheckArgs(EngineConstants.UpdateChannelGui, currentVersion.ToString(), timeoutSeconds));
 
         /// <summary>Staging directory for a new GUI installer (spec §5.4.4, N19) —
         /// host-service side; the GUI uses it for orphan cleanup and version display.</summary>
@@ -175,7 +175,7 @@ internal static class EngineApi
                 // Events on other channels, and download events without a payload, are ignored, so
                 // log or status envelopes arriving on the same call never reach the progress
                 // callback.
-                if (e.Channel != "download" || e.Payload is not { } payload) return;
+                if (e.Channel != UpdateChannels.Download || e.Payload is not { } payload) return;
                 // A payload that deserializes to null is dropped silently; a malformed payload
                 // throws from Deserialize inside Report.
                 if (JsonSerializer.Deserialize(payload, Json.DownloadProgressView) is { } p) progress.Report(p);
@@ -638,11 +638,11 @@ internal static class EngineApi
                     // A log envelope without text is dropped rather than written as an empty line.
                     if (e.Text is { } logText) WriteLog(logLevel, logText);
                 }
-                else if (e.Channel == "report")
+                else if (e.Channel == EngineProtocol.Channels.Report)
                 {
                     if (e.Text is { } report) onReport(report);
                 }
-                else if (e.Channel == "status")
+                else if (e.Channel == EngineProtocol.Channels.Status)
                 {
                     if (e.Text is { } status) onStatus(status);
                 }
@@ -651,9 +651,9 @@ internal static class EngineApi
                     // Only the three sweep channels are parsed; any other payload-bearing channel
                     // is ignored, and a payload deserializing to null is skipped rather than
                     // passed on.
-                    if (e.Channel == "sweep.progress" && JsonSerializer.Deserialize(payload, Json.SweepProgressView) is { } p) onProgress(p);
-                    else if (e.Channel == "sweep.flags" && JsonSerializer.Deserialize(payload, Json.SweepFlagsView) is { } f) onFlags(f);
-                    else if (e.Channel == "sweep.adopt" && JsonSerializer.Deserialize(payload, Json.SweepAdoptView) is { } a) onAdopt(a);
+                    if (e.Channel == SweepChannels.Progress && JsonSerializer.Deserialize(payload, Json.SweepProgressView) is { } p) onProgress(p);
+                    else if (e.Channel == SweepChannels.Flags && JsonSerializer.Deserialize(payload, Json.SweepFlagsView) is { } f) onFlags(f);
+                    else if (e.Channel == SweepChannels.Adopt && JsonSerializer.Deserialize(payload, Json.SweepAdoptView) is { } a) onAdopt(a);
                 }
             }
         }
@@ -690,7 +690,7 @@ internal static class EngineApi
             if (e.Text is not { } text) return;
             // Log levels other than warn and error are written at Info level by WriteLog.
             if (EngineProtocol.Channels.IsLog(e.Channel, out string level)) WriteLog(level, text);
-            else if (e.Channel == "report") onReport?.Invoke(text);
+            else if (e.Channel == EngineProtocol.Channels.Report) onReport?.Invoke(text);
         }
     }
 

@@ -197,7 +197,7 @@ internal sealed class EngineHostClient : IDisposable
     private static async Task HelloAsync(Session session, TimeSpan timeout)
     {
         var hello = new HelloArgs(
-            1,
+            EngineProtocol.EngineProtocol.Version,
             AppVersion.ToString(),
             CultureInfo.CurrentCulture.Name,
             CultureInfo.CurrentUICulture.Name);
@@ -225,11 +225,11 @@ internal sealed class EngineHostClient : IDisposable
             // A malformed hello answer, or one whose shape is not a hello result.
             throw new EngineHostUnavailableException($"{e.Message} Reinstall Pelleno Code Intelligence.");
         }
-        // Protocol 1 is the only one this client speaks; a missing answer is treated as a mismatch
-        // too.
-        if (result is null || result.ProtocolVersion != 1)
+        // EngineProtocol.Version is the only protocol this client speaks; a missing answer is treated
+        // as a mismatch too.
+        if (result is null || result.ProtocolVersion != EngineProtocol.EngineProtocol.Version)
             throw new EngineHostUnavailableException(
-                $"Pelleno's engine component speaks protocol {result?.ProtocolVersion}, but this application speaks {1}. Reinstall Pelleno Code Intelligence.");
+                $"Pelleno's engine component speaks protocol {result?.ProtocolVersion}, but this application speaks {EngineProtocol.EngineProtocol.Version}. Reinstall Pelleno Code Intelligence.");
         if (result.ProductVersion != hello.ProductVersion)
             throw new EngineHostUnavailableException(
                 $"Pelleno's engine component is version {result.ProductVersion}, but this application is version {hello.ProductVersion}. Reinstall Pelleno Code Intelligence.");
@@ -348,7 +348,7 @@ internal sealed class EngineHostClient : IDisposable
                 // stream for the other calls; the caller's token only takes effect once the
                 // command is on the wire.
                 await _writer.WriteAsync(
-                    new GuiMessage("call", id, Op: op, Args: args),
+                    new GuiMessage(EngineProtocol.EngineProtocol.Kinds.Call, id, Op: op, Args: args),
                     Json.GuiMessage, CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception e) when (e is IOException or ObjectDisposedException)
@@ -380,7 +380,7 @@ internal sealed class EngineHostClient : IDisposable
                 try
                 {
                     await _writer.WriteAsync(
-                        new GuiMessage("cancel", id),
+                        new GuiMessage(EngineProtocol.EngineProtocol.Kinds.Cancel, id),
                         Json.GuiMessage).ConfigureAwait(false);
                 }
                 catch (Exception e) when (e is IOException or ObjectDisposedException)
@@ -421,16 +421,16 @@ internal sealed class EngineHostClient : IDisposable
                 return;            // a stray event after its call ended, or for a call that died
             switch (message.Kind)
             {
-                case "event":
+                case EngineProtocol.EngineProtocol.Kinds.Event:
                     // A missing channel becomes an empty string, so sinks never see a null
                     // channel.
                     pending.Enqueue(new EngineEvent(message.Channel ?? "", message.Text, message.Payload));
                     break;
-                case "result":
+                case EngineProtocol.EngineProtocol.Kinds.Result:
                     _pending.TryRemove(message.Id, out _);
                     pending.Succeed(message.Payload);
                     break;
-                case "error":
+                case EngineProtocol.EngineProtocol.Kinds.Error:
                     _pending.TryRemove(message.Id, out _);
                     pending.Fail(message.Error is { } e ? EngineExceptions.Rehydrate(e)
                         : new EngineHostException("The Pelleno engine reported an error without details."));

@@ -15,11 +15,11 @@ internal static class EngineHostLocator
         // it is null.
         dir ??= Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
 
-        var next = Path.Combine(dir, "Pelleno.CodeIntelligence.EngineHost.exe");
+        var next = Path.Combine(dir, EngineProtocol.EngineProtocol.HostExeName);
         // The executable next to the Gui wins over the subfolder copy when both exist.
         if (File.Exists(next)) return next;
 
-        var source = Path.Combine(dir, DevSubfolder, "Pelleno.CodeIntelligence.EngineHost.exe");
+        var source = Path.Combine(dir, DevSubfolder, EngineProtocol.EngineProtocol.HostExeName);
         if (File.Exists(source)) return source;
 
         // The message names only the first path tried, not the subfolder.

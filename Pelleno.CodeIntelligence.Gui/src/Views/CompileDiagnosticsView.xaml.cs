@@ -63,7 +63,7 @@ public partial class CompileDiagnosticsView : UserControl, IToolTabContent
     internal static string? PackageSourceLine(DiagnosticsPackageSourceView? source) =>
         source is null ? null : source.Kind switch
         {
-            "own-alpackages" =>
+            DiagnosticsPackageSourceView.OwnPackagesKind =>
                 "Compiled against the project's own .alpackages, not the pinned baseline" +
                 (string.IsNullOrWhiteSpace(source.Advice) ? "." : ": " + source.Advice),
 

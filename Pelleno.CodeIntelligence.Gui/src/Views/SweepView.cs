@@ -493,10 +493,10 @@ public partial class SweepView
     {
         switch (line.Level)
         {
-            case "warn":
+            case HostLogLevels.Warn:
                 AppLog.Warn(line.Text);
                 break;
-            case "error":
+            case HostLogLevels.Error:
                 AppLog.Error(line.Text);
                 break;
             default:

@@ -862,7 +862,7 @@ public partial class MainWindow : Window
     /// Tools > Clear caches: describes the shared analysis cache and the artifact cache, asks, then
     /// empties both. Refused while a sweep is running, since that sweep is filling the cache.
     /// </summary>
-    private async void ClearAnalysisCache_Click(object sender, RoutedEventArgs e)
+    private async void ClearCaches_Click(object sender, RoutedEventArgs e)
     {
         // Described first, so the customer knows where each cache lives and how big it is before
         // being asked to clear it.
@@ -883,8 +883,8 @@ public partial class MainWindow : Window
 
         // The running-sweep check comes after the emptiness check, so an empty cache is reported
         // as empty even during a sweep.
-        var sweep0 = FindSweepView();
-        if (sweep0 is not null && sweep0.IsSweeping)
+        var sweep = FindSweepView();
+        if (sweep is not null && sweep.IsSweeping)
         {
             MessageBox.Show(this,
                 "A sweep is running and is filling the cache right now. Clear it once the sweep has finished.",

@@ -26,9 +26,9 @@ public partial class ExtractMicrosoftSourceView : UserControl, IToolTabContent
 
         // The .alpackages folder is a codebase setting (alPackagesDir in the project's
         // config), falling back to a conventional folder under the open project root.
-        var projectRootEarly = AppState.ProjectRoot;
+        var projectRoot = AppState.ProjectRoot;
 
-        if (string.IsNullOrEmpty(projectRootEarly))
+        if (string.IsNullOrEmpty(projectRoot))
         {
             AlPackagesDirText.Text = ".alpackages folder: (no project open)";
             ExtractButton.IsEnabled = false;
@@ -41,8 +41,8 @@ public partial class ExtractMicrosoftSourceView : UserControl, IToolTabContent
         // is used only if it exists.
         _resolvedAlPackagesDir = !string.IsNullOrEmpty(configured)
             ? configured
-            : Directory.Exists(Path.Combine(projectRootEarly, ".alpackages"))
-                ? Path.Combine(projectRootEarly, ".alpackages")
+            : Directory.Exists(Path.Combine(projectRoot, ".alpackages"))
+                ? Path.Combine(projectRoot, ".alpackages")
                 : null;
 
         AlPackagesDirText.Text = _resolvedAlPackagesDir is not null

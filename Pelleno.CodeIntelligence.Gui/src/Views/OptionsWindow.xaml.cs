@@ -255,13 +255,14 @@ public partial class OptionsWindow : Window
         // The event can arrive while the window is still being constructed.
         if (StorageRootEffectiveText is null || StorageTempEffectiveText is null) return;
 
-        // These are the fallback folders shown when a box is empty.
-        var (defaultRoot, defaultTemp) = StorageOptions.DescribeEffective(StorageRootBox.Text, StorageTempBox.Text);
+        // The folders each box resolves to: the typed path, or the default folder when the box is
+        // empty.
+        var (effectiveRoot, effectiveTemp) = StorageOptions.DescribeEffective(StorageRootBox.Text, StorageTempBox.Text);
 
         // Validate returns an error message or null. An invalid path shows its error in place of a
         // resolved folder.
-        StorageRootEffectiveText.Text = StorageOptions.Validate(StorageRootBox.Text, "storage folder") ?? defaultRoot;
-        StorageTempEffectiveText.Text = StorageOptions.Validate(StorageTempBox.Text, "temp folder") ?? defaultTemp;
+        StorageRootEffectiveText.Text = StorageOptions.Validate(StorageRootBox.Text, "storage folder") ?? effectiveRoot;
+        StorageTempEffectiveText.Text = StorageOptions.Validate(StorageTempBox.Text, "temp folder") ?? effectiveTemp;
     }
 
     private void BrowseStorageRoot_Click(object sender, RoutedEventArgs e) =>

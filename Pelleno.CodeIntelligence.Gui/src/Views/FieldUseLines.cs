@@ -118,7 +118,7 @@ internal static class FieldUseLines
             && notVisibleApps.Count > 0 && notVisibleApps.All(a => a.EndsWith("(basis-unknown)", System.StringComparison.Ordinal));
 
         // Unknown state words pass through unchanged, so a new engine state still shows something.
-        var state0 = state switch
+        var word = state switch
         {
             "readers" => "has readers",
             "source-no-reader" => "no reader seen",
@@ -135,7 +135,7 @@ internal static class FieldUseLines
         if (weakUse is not null && weakUse.Contains("byNumber", System.StringComparison.Ordinal)) weakWords.Add("by number");
         // Example: "readers" with weak use containing both markers gives "has readers (via getter,
         // by number)".
-        return weakWords.Count == 0 ? state0 : state0 + " (" + string.Join(", ", weakWords) + ")";
+        return weakWords.Count == 0 ? word : word + " (" + string.Join(", ", weakWords) + ")";
     }
 
     /// <summary>

@@ -177,8 +177,7 @@ public static class SelfDiagnostics
             return null;
         }
 
-        TimeSpan wall = current.Utc - previous.Utc;
-        double wallSeconds = wall.TotalSeconds;
+        double wallSeconds = (current.Utc - previous.Utc).TotalSeconds;
         // Defined before the guard below, but only called after it, so the division never sees
         // zero.
         double PercentOfMachine(double seconds) => 100.0 * seconds / (wallSeconds * processorCount);
@@ -188,8 +187,7 @@ public static class SelfDiagnostics
             return null;
         }
 
-        wall = current.ProcessCpu - previous.ProcessCpu;
-        double consumed = wall.TotalSeconds;
+        double consumed = (current.ProcessCpu - previous.ProcessCpu).TotalSeconds;
         // Worked example: 4.8 s of CPU over 30 s on 2 cores is 100*4.8/(30*2) = 8%, just enough to
         // pass the threshold.
         double percent = 100.0 * consumed / (wallSeconds * processorCount);

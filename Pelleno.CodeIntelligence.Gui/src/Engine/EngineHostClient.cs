@@ -99,11 +99,10 @@ internal sealed class EngineHostClient : IDisposable
         if (op.ReplayOnRestart)
             lock (_replayLock) _replay[op.Name] = (op, argsElement);
 
-        Session session;
         JsonElement? result;
         // Outside the try: a failed start surfaces as an EngineHostException even when the token
         // is also cancelled.
-        session = await EnsureSessionAsync().ConfigureAwait(false);
+        var session = await EnsureSessionAsync().ConfigureAwait(false);
         try
         {
             result = await session.CallAsync(op.Name, argsElement, events, ct).ConfigureAwait(false);
@@ -268,7 +267,7 @@ internal sealed class EngineHostClient : IDisposable
         {
             // With no sink this is the start time, not an idle mark; the next line then resets the
             // budget to the full limit on every pass.
-            var idleUntil = (idle?.Last ?? Environment.TickCount64);
+            var idleUntil = idle?.Last ?? Environment.TickCount64;
             var remaining = limit - TimeSpan.FromMilliseconds(Environment.TickCount64 - idleUntil);
             if (idle == null) remaining = limit;
             // A listener that fell behind still gets one more tiny wait instead of a zero or

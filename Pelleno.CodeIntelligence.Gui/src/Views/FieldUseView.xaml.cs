@@ -66,8 +66,6 @@ public partial class FieldUseView : UserControl, IToolTabContent
 
         try
         {
-            Protocol.SetupFieldUseView view;
-
             // Refill the picker on a refresh or while it is still empty; the requested table is kept only while the picker still lists it.
             if (refreshPicker || TableCombo.Items.Count == 0)
             {
@@ -88,7 +86,7 @@ public partial class FieldUseView : UserControl, IToolTabContent
 
             // A pick from the picker comes straight here. The second call passes the table to get
             // that table's field use.
-            view = await EngineApi.Tools.SetupFieldUseAsync(registersRoot!, AppState.ProjectRoot!, table);
+            var view = await EngineApi.Tools.SetupFieldUseAsync(registersRoot!, AppState.ProjectRoot!, table);
 
             StatusText.Text = FieldUseLines.Status(view, hasSweep: true);
 

@@ -182,9 +182,7 @@ public partial class StartView : UserControl
                 Cursor = Cursors.Hand,
                 ToolTip = path,
             };
-            // Each button keeps its own path for the click handler.
-            string captured = path;
-            button.Click += (_, _) => RecentProjectRequested?.Invoke(captured);
+            button.Click += (_, _) => RecentProjectRequested?.Invoke(path);
             RecentList.Items.Add(button);
         }
     }

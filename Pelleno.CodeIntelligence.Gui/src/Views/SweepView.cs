@@ -170,11 +170,11 @@ public partial class SweepView
     {
         // Stop then Start restarts the 600 ms interval, so a burst of writes ends in one Navigate
         // 600 ms after the last write.
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             _reloadDebounceTimer.Stop();
             _reloadDebounceTimer.Start();
-        }));
+        });
     }
 
     private void OpenInBrowser_Click(object sender, RoutedEventArgs e)

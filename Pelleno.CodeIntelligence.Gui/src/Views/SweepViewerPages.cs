@@ -73,7 +73,7 @@ internal static class SweepViewerPages
         {
             // A 3,500 ms pass inside a 30,000 ms interval never overlaps the next pass. The intro
             // (3,000 ms) also ends before the first pass at 30,000 ms.
-            segments.Add($"{pulse} {PulseMs}ms ease-in-out {((i * PulseIntervalMs) + offsetMs)}ms");
+            segments.Add($"{pulse} {PulseMs}ms ease-in-out {i * PulseIntervalMs + offsetMs}ms");
         }
         // CSS plays comma-separated animation values as independent animations on one element. The
         // 61 segments therefore act as one schedule with no script and no timer.

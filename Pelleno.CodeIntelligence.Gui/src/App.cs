@@ -119,7 +119,7 @@ public class App : System.Windows.Application
     /// <summary>Writes a timestamped crash file into the user's local application data, or returns null when even that fails.</summary>
     private static string? TryWriteCrashLog(string headline, string detail)
     {
-        // The name takes the form crash-yyyyMMdd-HHmmss.log inside DiagnosticFiles.Directory.
+        // The name takes the form crash-yyyyMMdd-HHmmss-fff.log inside DiagnosticFiles.Directory.
         return DiagnosticFiles.TryWrite("crash", $"{headline}{Environment.NewLine}{detail}");
     }
 

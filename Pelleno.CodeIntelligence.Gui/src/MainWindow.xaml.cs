@@ -234,7 +234,7 @@ public partial class MainWindow : Window
         });
     }
 
-    // ---- L8 slice: licensing ----------------------------------------------------------------
+    // ---- Licensing ---------------------------------------------------------------------------
 
     private void RefreshLicenseState()
     {
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
     }
 
 
-    // ---- L8 slice: update check -------------------------------------------------------------
+    // ---- Update check ------------------------------------------------------------------------
 
     /// <summary>
     /// Asks the update check for the latest released version. Checks at most one at a time, even when
@@ -526,7 +526,7 @@ public partial class MainWindow : Window
     private SweepView? FindSweepView() =>
         MainTabControl.Items.OfType<TabItem>().FirstOrDefault(t => t.Tag as string == "Sweep")?.Content as SweepView;
 
-    // ---- Tool log (L24) — an operator-facing replacement for "just run it again and hope" ----
+    // ---- Tool log — an operator-facing replacement for "just run it again and hope" ----
 
     private void OnMessageLogged(LogEntry entry)
     {
@@ -629,7 +629,7 @@ public partial class MainWindow : Window
         ApplyLogPanelVisibility();
     }
 
-    // ---- L22: project selection ----
+    // ---- Project selection ----
 
     /// <summary>Empty-state version of "Open Project..." — same handler, reachable without first knowing the menu exists.</summary>
     private async void OpenProject_Click(object sender, RoutedEventArgs e)
@@ -824,7 +824,7 @@ public partial class MainWindow : Window
         AppLog.Info("Back to this project's own sweep.");
     }
 
-    // ---- Recent projects (L11) ----
+    // ---- Recent projects ----
 
     private void RecentProjectsMenuItem_SubmenuOpened(object sender, RoutedEventArgs e)
     {

@@ -4,7 +4,7 @@ using Pelleno.CodeIntelligence.EngineProtocol.Views;
 namespace Pelleno.CodeIntelligence.Gui;
 
 /// <summary>
-/// What the GUI should say about the project it has open (`spec-gui.md` sections 3.6 and 3.11): which configuration governs
+/// What the GUI should say about the project it has open: which configuration governs
 /// the next sweep, and whether the project can be swept at all. A project with a `pelleno.config.json` that cannot be read
 /// gets a message of its own and sweeping stays disabled; a project that says <c>enabled: false</c> gets another; a project
 /// without a readable configuration sweeps with the defaults. Saying those three things the same way was the bug this module

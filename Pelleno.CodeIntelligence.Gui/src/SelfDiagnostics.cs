@@ -6,8 +6,7 @@ namespace Pelleno.CodeIntelligence.Gui;
 
 /// <summary>
 /// What this process seems to be doing with its own CPU, sampled once every <see cref="SampleWindow"/> -- and only complained
-/// about when it holds the machine at <see cref="HotPercentOfMachine"/>+ with nothing running
-/// (`App.SelfDiagnosticsAndLog` in spec-gui.md).
+/// about when it holds the machine at <see cref="HotPercentOfMachine"/>+ with nothing running.
 /// </summary>
 /// <remarks>
 /// The measure has to be the kind that CONFIRMS something. The two ones that do not are:

@@ -1,10 +1,10 @@
 namespace Pelleno.CodeIntelligence.Gui;
 
 /// <summary>
-/// Where Ctrl+Tab lands, given which tab is current (`spec-gui.md` section 3, the main window). Kept separate from
-/// <c>TryCycleTabRoutedCommand</c> so the arithmetic -- the part that could actually be wrong, with 0 tabs, 1 tab, a current
+/// Where Ctrl+Tab lands, given which tab is current in the main window. Kept separate from
+/// <c>MainWindow.CycleTab</c> so the arithmetic -- the part that could actually be wrong, with 0 tabs, 1 tab, a current
 /// tab that has since gone, and a shift carrying the short way round -- can be called without a window, a dispatcher or any
-/// WebView2 state (`_guiTesting/gui-spec.cs`, `TabCycle.*`).
+/// WebView2 state.
 /// </summary>
 internal static class TabCycle
 {

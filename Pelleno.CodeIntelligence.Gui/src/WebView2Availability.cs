@@ -5,7 +5,7 @@ namespace Pelleno.CodeIntelligence.Gui;
 /// <summary>
 /// Whether the WebView2 runtime is installed, so the GUI's webviews -- Analyze, the progress log's markdown render,
 /// Dashboard -- can fail with one clear message instead of each webview throwing its own
-/// `WebView2RuntimeNotFoundException` (`spec-gui.md` 3.1, 3.6, 3.7).
+/// `WebView2RuntimeNotFoundException`.
 /// </summary>
 public static class WebView2Availability
 {

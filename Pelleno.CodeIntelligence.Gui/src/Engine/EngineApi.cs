@@ -6,22 +6,21 @@ using Pelleno.CodeIntelligence.EngineProtocol;
 using Pelleno.CodeIntelligence.EngineProtocol.Views;
 
 /// <summary>
-/// The GUI's API over the engine host boundary (spec §5.2, §6.5): one small
+/// The GUI's API over the engine host boundary: one small
 /// static class per engine surface, mirroring CodeIntelligence.Engine's camelCase
 /// API. An API call opens over the shared <see cref="EngineHostClient"/>,
 /// sends one request envelope, reports the engine's events and log lines, and
 /// resolves the response as a typed view — or throws <see cref="EngineApiException"/>
 /// (a service call unsupported by the hosted build throws
-/// <see cref="EngineUnsupportedOperationException"/>). The host connects and
+/// <see cref="NotSupportedException"/>). The host connects and
 /// eagerly starts the service in the background, so a mid-call service exit
 /// fails only the in-flight call; the next call reconnects, and an unreachable
-/// host fails its call until then (observable via
-/// <see cref="EngineHostClient.HostState"/>). Runs on background threads.
+/// host fails its call until then. Runs on background threads.
 /// </summary>
 internal static class EngineApi
 {
     // The GUI always runs the single shared host; the service repoints its
-    // engine root on every project switch (spec §5.2, M9.D4). EngineConsole's
+    // engine root on every project switch. EngineConsole's
     // CLI path does not use this accessor — it owns a hosted host per run.
     private static EngineHostClient Host => EngineHostClient.Shared;
 
@@ -44,10 +43,10 @@ internal static class EngineApi
     }
 
     // Typed JSON contracts for the view types started directly from EngineApi.
-    // Nested views and collection types stay on StrictOps' central context.
+    // Nested views and collection types stay on the op descriptors in EngineOps.
     private static readonly EngineProtocolJsonContext Json = EngineProtocolJsonContext.Default;
 
-    // ---- Licensing (spec §5.1; enforcement spec §4.4, M3.C5) -----------------
+    // ---- Licensing ------------------------------------------------------------
     internal static class Licence
     {
         /// <summary>
@@ -66,32 +65,32 @@ internal static class EngineApi
         /// <summary>The platform-specific licence file path — main-window footer.</summary>
         public static string LicenseFilePath => _licenseFilePath ??= Check().LicenseFilePath;
 
-        /// <summary>The startup licence-response service (§4.4, §7.4, P1.D2),
+        /// <summary>The startup licence-response service,
         /// run off the UI thread by the caller: drain the activity tail on a ≤2s
         /// budget, ensure a valid licence file for startup, and persist a minted
-        /// device secret (spec §7.5). It never blocks, consumes a seat,
+        /// device secret. It never blocks, consumes a seat,
         /// or raises a prompt; a failed call degrades to <c>licenceCheck.Status ==
         /// invalid</c> via the caller's try/catch.</summary>
         public static LicenceEnsureView Ensure() =>
             Host.Call<EmptyArgs, LicenceEnsureView>(EngineOps.LicenceEnsure, new EmptyArgs());
 
         /// <summary>Whether the host-verified state grants an entitlement
-        /// (spec §4.7, A9 hosted gates).</summary>
+        /// (the hosted gates).</summary>
         public static bool HasEntitlement(string entitlement) =>
             Host.Call<EntitlementArgs, bool>(
                 EngineOps.LicenceHasEntitlement, new EntitlementArgs(entitlement));
 
-        /// <summary>Low-level validation (§4.1.4, §6.2.1): the partner-API ping and
+        /// <summary>Low-level validation: the partner-API ping and
         /// activity tail through the proxy with the device secret. Never blocks, never
-        /// consumes a seat (P1.D2); transport failure surfaces as
-        /// <see cref="PartnerValidationView.NetworkError"/> inside the result.
-        /// <paramref name="ct"/> cancels a newer startup validation (P1.A6).</summary>
+        /// consumes a seat; transport failure surfaces as
+        /// <see cref="PartnerValidationStatusView.Offline"/> inside the result.
+        /// <paramref name="ct"/> cancels a newer startup validation.</summary>
         public static Task<PartnerValidationView> ValidateAsync(
             int timeoutSeconds, CancellationToken ct = default) =>
             Host.CallAsync<ValidateArgs, PartnerValidationView>(
                 EngineOps.LicenceValidate, new ValidateArgs(timeoutSeconds), null, ct);
 
-        /// <summary>Code dispatch (spec §4.1.3): contact-record upsert + the
+        /// <summary>Code dispatch: contact-record upsert + the
         /// request-code ceremony (the trial flag stamps the 12 h retry window) —
         /// the <see cref="EnrolmentResultView"/> event log rendered in the enrolment
         /// window. Never consumes a seat.</summary>
@@ -100,47 +99,47 @@ internal static class EngineApi
             Host.CallAsync<EnrolRequestCodeArgs, EnrolmentResultView>(
                 EngineOps.EnrolRequestCode, new EnrolRequestCodeArgs(email, trial), null, ct);
 
-        /// <summary>Enrolment exchange (spec §4.1.5), including conflict retry.</summary>
+        /// <summary>Enrolment exchange, including conflict retry.</summary>
         public static Task<EnrolmentResultView> CompleteAsync(
             string email, string code, CancellationToken ct = default) =>
             Host.CallAsync<EnrolCompleteArgs, EnrolmentResultView>(
                 EngineOps.EnrolComplete, new EnrolCompleteArgs(email, code), null, ct);
 
-        /// <summary>Current device state for the settings pane (spec §5.1).
+        /// <summary>Current device state for the settings pane.
         /// No device file → empty endpoint id and a false flag.</summary>
         public static DeviceStateView ReadDevice() =>
             Host.Call<EmptyArgs, DeviceStateView>(
                 EngineOps.DeviceRead, new EmptyArgs());
 
-        /// <summary>Deletes the device file, orphaning the seat (spec §4.2.7)
+        /// <summary>Deletes the device file, orphaning the seat
         /// — the settings-pane Clear action. False: no file.</summary>
         public static bool ClearDevice() =>
             Host.Call<EmptyArgs, bool>(
                 EngineOps.DeviceClear, new EmptyArgs());
     }
 
-    // ---- Updates (spec §5.4, M8.B1-B5) ---------------------------------------
+    // ---- Updates --------------------------------------------------------------
     internal static class Updates
     {
-        /// <summary>Releases-feed check (spec §5.4.1): the newest release of the
-        /// per-host <c>dev</c>/<c>main</c> train (ADR-02, §7.5.2) and whether it
-        /// beats the running version. Empty <see cref="UpdateCheckView.ErrorCode"/>
-        /// on success; otherwise a stable error code for GUI-side message rendering.
-        /// The host runs the release timeout (spec §5.4.1 / A1).</summary>
+        /// <summary>Releases-feed check: the newest release of the
+        /// per-host <c>dev</c>/<c>main</c> train and whether it
+        /// beats the running version. <see cref="UpdateCheckStatusView.CheckFailed"/>
+        /// when the feed could not be read, for GUI-side message rendering.
+        /// The host runs the release timeout.</summary>
         public static Task<UpdateCheckView> CheckAsync(Version currentVersion, int timeoutSeconds) =>
             Host.CallAsync<UpdateCheckArgs, UpdateCheckView>(
                 EngineOps.UpdateCheck,
                 new UpdateCheckArgs(EngineConstants.UpdateChannelGui, currentVersion.ToString(), timeoutSeconds));
 
-        /// <summary>Staging directory for a new GUI installer (spec §5.4.4, N19) —
+        /// <summary>Staging directory for a new GUI installer —
         /// host-service side; the GUI uses it for orphan cleanup and version display.</summary>
         public static string NewInstallerPath(string directory) =>
             Host.Call<DirectoryArgs, string>(EngineOps.UpdateNewInstallerPath, new DirectoryArgs(directory));
 
         /// <summary>Streams a GUI installer download and verifies the feed's sha256 digest —
-        /// the hash event is the first envelope's progress. The host runs the download timeout
-        /// (spec §5.4.3 / A1); <paramref name="ct"/> cancels it: <see cref="DownloadUpdateStatusView.Cancelled"/>,
-        /// never a mid-cancel failure (N18, M8.B4).</summary>
+        /// the hash event is the first envelope's progress. The host runs the download timeout;
+        /// <paramref name="ct"/> cancels it: <see cref="DownloadUpdateStatusView.Cancelled"/>,
+        /// never a mid-cancel failure.</summary>
         public static async Task<DownloadUpdateResultView> DownloadAsync(
             UpdateInfoView update, string destPath,
             IProgress<DownloadProgressView>? progress = null, CancellationToken ct = default)
@@ -163,7 +162,7 @@ internal static class EngineApi
             }
         }
 
-        /// <summary>Deletes leftover staged installers in a directory (spec §5.4.5) — host-service side.</summary>
+        /// <summary>Deletes leftover staged installers in a directory — host-service side.</summary>
         public static Task<int> DeleteLeftoversAsync(string directory) =>
             Host.CallAsync<DirectoryArgs, int>(EngineOps.UpdateDeleteLeftovers, new DirectoryArgs(directory));
 
@@ -183,7 +182,7 @@ internal static class EngineApi
         }
     }
 
-    // ---- Settings and timestamps (spec §5.2) ---------------------------------
+    // ---- Settings and timestamps ----------------------------------------------
     internal static class Settings
     {
         /// <summary>
@@ -193,10 +192,10 @@ internal static class EngineApi
         private static int? _maxRecentProjects;
 
         /// <summary>Extension-owned reads of the small user-global settings
-        /// document (M7.C2' step 5): a parsed non-root object or defaults;
+        /// document: a parsed non-root object or defaults;
         /// unreadable/invalid → defaults; a JSON array/scalar → StoreException,
         /// never rewritten. Counts/paths/stamps only — never a license file
-        /// body (A3). <paramref name="settingsFile"/> targets an explicit file
+        /// body. <paramref name="settingsFile"/> targets an explicit file
         /// (tests); null → the default file.</summary>
         public static UserSettingsView Load(string? settingsFile = null) =>
             Host.Call<SettingsFileArgs, UserSettingsView>(
@@ -218,7 +217,7 @@ internal static class EngineApi
                 new RecentArtifactsForArgs(projectRoot, settingsFile));
 
         /// <summary>The user's recent-project list cap — the default until a
-        /// future Settings UI lets users change it persistently (C031); the
+        /// future Settings UI lets users change it persistently; the
         /// engine owns the policy (MaxRecentProjects).</summary>
         public static int MaxRecentProjects =>
             _maxRecentProjects ??= Host.Call<EmptyArgs, int>(
@@ -242,7 +241,7 @@ internal static class EngineApi
                 new RecordRecentProjectArgs(projectRoot, settingsFile));
     }
 
-    // ---- Storage roots (phase A4, spec §5.2) ---------------------------------
+    // ---- Storage roots --------------------------------------------------------
     internal static class Storage
     {
         /// <summary>Computes and applies the effective output/temp → <see cref="Engine"/>
@@ -267,7 +266,7 @@ internal static class EngineApi
                 new StorageDescribeArgs(root, temp, variables, configLayer));
     }
 
-    // ---- Credentials (spec §5.3) ----------------------------------------------
+    // ---- Credentials ----------------------------------------------------------
     internal static class Credentials
     {
         /// <summary>
@@ -299,7 +298,7 @@ internal static class EngineApi
                 EngineOps.CredentialsDelete, new CredentialTargetArgs(target));
     }
 
-    // ---- Parallelism settings (spec §5.2, M7.C2' step 5) ---------------------
+    // ---- Parallelism settings -------------------------------------------------
     internal static class Parallelism
     {
         /// <summary>Validated parallelism slots + their effective outcomes,
@@ -316,11 +315,11 @@ internal static class EngineApi
                 new ParallelismArgs(augmentHelpers, maxHelpers, maxParallelApps));
     }
 
-    // ---- Project selection & warnings (spec §5.2) -----------------------------
+    // ---- Project selection & warnings -----------------------------------------
     internal static class Project
     {
-        /// <summary>Host-service equivalent of the dashboard's load/select action
-        /// (spec §5.2, M3.C1): returns the <see cref="ProjectView"/> — runtime
+        /// <summary>Host-service equivalent of the dashboard's load/select action:
+        /// returns the <see cref="ProjectView"/> — runtime
         /// settings, counts, the composition-root-resolved output roots
         /// (fingerprint-derived default or BC story selection), and the saved
         /// preprocessor symbols for the detected app. Throws
@@ -333,14 +332,14 @@ internal static class EngineApi
         /// <summary>Re-validates the consuming project's
         /// .code-intelligence.json through the engine config loader WITHOUT
         /// reselecting the project — the GUI's warnings/status refresh when
-        /// the file changes on disk externally (M3.C1, C010). Warnings: the
+        /// the file changes on disk externally. Warnings: the
         /// comment bridge; Error: unexpected throw; a missing/blank path throws
         /// (nothing to reload).</summary>
         public static ProjectConfigResultView ReloadConfig(string projectRoot) =>
             Host.Call<ProjectReloadArgs, ProjectConfigResultView>(
                 EngineOps.ProjectReloadConfig, new ProjectReloadArgs(projectRoot));
 
-        /// <summary>Clears the engine's selected-project state (spec §4.5.7).
+        /// <summary>Clears the engine's selected-project state.
         /// Host-service equivalent of closing the selection — the GUI's
         /// CloseButton.</summary>
         public static void Close()
@@ -354,18 +353,18 @@ internal static class EngineApi
         }
 
         /// <summary>The <c>SourceSyncService.UnpackSettingWarning</c> first-use notice text
-        /// for a project path / single-package archive — empty when no notice applies
-        /// (P3.D5 step 4). Reached only right after a successful folder compile,
+        /// for a project path / single-package archive — empty when no notice applies.
+        /// Reached only right after a successful folder compile,
         /// never for an archive.</summary>
         public static string UnpackSettingWarning(string pathOrArchive) =>
             Host.Call<PathArgs, TextView>(
                 EngineOps.ArchiveUnpackSettingWarning, new PathArgs(pathOrArchive)).Text;
 
         /// <summary>The Setup Sweeps saved-state lines to append to a successful Forget
-        /// result — one per selected project having a manifest at the conventional path
-        /// (spec §7.6, A19). Never a rule's business; the count is never forced.
+        /// result — one per selected project having a manifest at the conventional path.
+        /// Never a rule's business; the count is never forced.
         /// <paramref name="projectRoots"/> is invariant across the forget (captured before
-        /// dispatch) — compute once, not per line or on the UI thread per click (A16).</summary>
+        /// dispatch) — compute once, not per line or on the UI thread per click.</summary>
         public static IReadOnlyList<string> StoredSetupSweeps(IReadOnlyList<string> projectRoots) =>
             Host.Call<ForgetArgs, StoredSetupSweepsView>(
                 EngineOps.ProjectStoredSetupSweeps, new ForgetArgs(projectRoots)).Lines;
@@ -379,8 +378,8 @@ internal static class EngineApi
                 EngineOps.ProjectForget, new ForgetArgs(projectRoots), new CallSink(onProgress));
 
         /// <summary>Opens a synced archive or source directory as the current
-        /// project in SOURCE-SWEEP MODE (spec §5.2, M7.F4) on the service host
-        /// (P1.D4). Selection only — the user then
+        /// project in SOURCE-SWEEP MODE on the service host.
+        /// Selection only — the user then
         /// runs Prepare Sweep Environment; the migration recourse is localized
         /// source + explicit selection. Throws EngineApiException when the
         /// file is bad, the target is not a codeunit source, or the
@@ -392,7 +391,7 @@ internal static class EngineApi
                 EngineOps.ProjectOpenExternalSweep,
                 new OpenExternalSweepArgs(pathOrArchive, cacheRoot, repoRoot));
 
-        /// <summary>Background-thread wrapper (ADR-66): an external sync can run long on a
+        /// <summary>Background-thread wrapper: an external sync can run long on a
         /// large workspace, so a caller hops off the UI thread rather than using the sync form.</summary>
         public static Task<OpenExternalSweepView> OpenExternalSweepAsync(
             string pathOrArchive, string cacheRoot, string repoRoot, CancellationToken ct = default) =>
@@ -400,8 +399,8 @@ internal static class EngineApi
                 EngineOps.ProjectOpenExternalSweep,
                 new OpenExternalSweepArgs(pathOrArchive, cacheRoot, repoRoot), null, ct);
 
-        /// <summary>The live baseline panel text (phase A3): the
-        /// engine's BaselineRules reader projected as lines (engine-internals.md §7b)
+        /// <summary>The live baseline panel text: the
+        /// engine's BaselineRules reader projected as lines
         /// — precedence paths and statuses, fingerprints, observed-for-mismatched,
         /// named partial shards, last app+bc+st success. Identical on Windows and
         /// macOS. A GUI may hold this text but must not persist it as product state.</summary>
@@ -410,7 +409,7 @@ internal static class EngineApi
                 EngineOps.ProjectBaselinePanel, new BaselinePanelArgs(configDir, bc, now));
 
         /// <summary>The shared shape classification for the Package Cache
-        /// folder pick (phase A4, C031): manifest at the root, .al file or codeunit
+        /// folder pick: manifest at the root, .al file or codeunit
         /// folder one level down. Reason: warning text showing why a folder
         /// is rejected ("" on success and on transport errors).</summary>
         public static bool IsAlProjectFolder(string folder, out string reason)
@@ -427,11 +426,11 @@ internal static class EngineApi
     // ---- Storage paths -------------------------------------------------------
     internal static class Paths
     {
-        /// <summary>The per-project storage roots (spec §5.2, M7.C2' step 3):
+        /// <summary>The per-project storage roots:
         /// expands <c>{project_identity}</c> with
         /// <paramref name="projectIdentity"/> through the engine's token
         /// machinery and joins the RELATIVE manifest/cache paths below
-        /// both resolved bases (the engine-internals §3 leaf-identity rule —
+        /// both resolved bases (the leaf-identity rule —
         /// input segments never carry a drive prefix), so nesting is
         /// impossible by construction; stored forms for display in every
         /// consuming client.</summary>
@@ -442,20 +441,20 @@ internal static class EngineApi
         /// <summary>The stored export-output-root form from the engine's
         /// user-global settings read on the service host (empty raw value when
         /// unset) — used by the redirect-mode guards to interpret the BC story
-        /// value and the C006 parent-child preflight (C030), never
+        /// value and the parent-child preflight, never
         /// exposed as settings state on the client surface.</summary>
         public static string OutputRoot() =>
             Host.Call<EmptyArgs, string>(EngineOps.PathsOutputRoot, new EmptyArgs());
 
     }
 
-    // ---- Tools (5B-b5, spec §5.2): diagnostics / staleness / preprocessor /
+    // ---- Tools: diagnostics / staleness / preprocessor /
     //      extract / tasks.                                                  ----
-    // This engine (ADR-61) owns the diagnostics report generation/coordination;
+    // This engine owns the diagnostics report generation/coordination;
     // the service owns its generation and readback
     // paths (the GUI never resolves them from storage knowledge). Diagnostics
     // and tasks runs end with the report readback from channel 'report'
-    // reported before this response (P1.A7).
+    // reported before this response.
     internal static class Tools
     {
         /// <summary>Asynchronous service call; callers that block the UI
@@ -468,8 +467,7 @@ internal static class EngineApi
                 EngineOps.DiagnosticsRun, new DiagnosticsRunArgs(repoRoot),
                 new CallSink(static line => AppLog.Info(line)));
 
-        /// <summary>The engine's staleness mode (M1.E1', C019,
-        /// engine/staleness.py): 'loading' Info line immediately, the linked
+        /// <summary>The engine's staleness mode: 'loading' Info line immediately, the linked
         /// CodeUnit SourceHash comparison, then a text report, plus the
         /// 'fresh' Info line on a fully current registry (the status
         /// indicator's second input). Report text arrives only as a
@@ -479,7 +477,7 @@ internal static class EngineApi
                 EngineOps.StalenessCheck, new StalenessCheckArgs(registersRoot, projectRoot),
                 new CallSink(static line => AppLog.Info(line)));
 
-        /// <summary>Handoff form-open contract (enforcement spec §4.9, §6.4):
+        /// <summary>Handoff form-open contract:
         /// one cheap hash pass recomputing live CodeUnit SourceHash values,
         /// with no result-cache read/write. Fails closed: a null return is
         /// treated as ambiguous by callers.</summary>
@@ -518,13 +516,13 @@ internal static class EngineApi
         /// Throws EngineApiException on SourceExtractException
         /// (no .app files, unreadable package, format-unavailable).
         /// <paramref name="outputRoot"/> is the caller's own resolved source-extract
-        /// root — itself confined under the per-project output root (C030).</summary>
+        /// root — itself confined under the per-project output root.</summary>
         public static Task<ExtractionSummaryView> ExtractAsync(
             string alPackagesDir, string outputRoot, bool force) =>
             Host.CallAsync<ExtractArgs, ExtractionSummaryView>(
                 EngineOps.ExtractRun, new ExtractArgs(alPackagesDir, outputRoot, force));
 
-        /// <summary>The engine's task packet generation mode (engine-internals §7 / 5C-b1): the
+        /// <summary>The engine's task packet generation mode: the
         /// task bundle files under taskPackages/, Info lines on channel
         /// 'logs' (the log/display split), and the packet result as the
         /// view (the readback belongs to the service host and arrives
@@ -537,7 +535,7 @@ internal static class EngineApi
             string registersRoot, string purpose, string topic, string app, int? limit) =>
             Host.CallAsync<TasksPlanArgs, AnalysisBatchResultView>(EngineOps.TasksPlan, new TasksPlanArgs(registersRoot, purpose, topic, app, limit));
 
-        /// <summary>The engine's export match mode (5D-b, engine-internals §7 / §6 Phase 6.4): scan the
+        /// <summary>The engine's export match mode: scan the
         /// indexed registry against config.export's own forms/reports, write
         /// TaskPackages/next-export-match.json (same engine lock as
         /// every task-state writer — the call hops the UI thread), and
@@ -548,30 +546,30 @@ internal static class EngineApi
         public static Task<ExportMatchView> ExportMatchAsync(string registersRoot, string projectRoot) =>
             Host.CallAsync<ExportMatchArgs, ExportMatchView>(EngineOps.ExportMatchRun, new ExportMatchArgs(registersRoot, projectRoot));
 
-        /// <summary>The Setup Field Use service response body (ADR-90): the engine builds
+        /// <summary>The Setup Field Use service response body: the engine builds
         /// the Source::Table::Field response body — one record per indexed field
         /// that the selected project explicitly sets (its own files only; the
         /// base app is analysed but never edited) with the assessed value read from
         /// each explicit entry immediately above/below the named field-set line,
         /// plus the batch FileSetCoverage table. The hosted API proxies it as one
-        /// authenticated call through Phase 4.2's setup-session reservation.</summary>
+        /// authenticated call through the setup-session reservation.</summary>
         public static Task<SetupFieldUseView> SetupFieldUseAsync(string registersRoot, string projectRoot, string table) =>
             Host.CallAsync<SetupFieldUseArgs, SetupFieldUseView>(EngineOps.SetupFieldUse, new SetupFieldUseArgs(registersRoot, projectRoot, table));
 
         /// <summary>The engine's read-only analysis status mode: registry
-        /// presence and framing-aware parse health end to end (spec §5.2).</summary>
+        /// presence and framing-aware parse health end to end.</summary>
         public static Task<AnalysisStatusView> AnalysisStatusAsync(string registersRoot) =>
             Host.CallAsync<AnalysisStatusArgs, AnalysisStatusView>(EngineOps.AnalysisStatus, new AnalysisStatusArgs(registersRoot));
     }
 
-    // ---- Setup Sweeps service response body (spec §5.6, ADR-71/-72/-73/-74/-81) ----
+    // ---- Setup Sweeps service response body ------------------------------------
     // The host service runs the complete sweep automation through
-    // the engine runtime's scoped GUI sweep boundary (ADR-73/-74).
+    // the engine runtime's scoped GUI sweep boundary.
     // Prepare sweep environment yields a sweep.json plan; Run performs
     // snapshot → backup+lock → iteration loop → finalization in the service.
     internal static class Sweep
     {
-        /// <summary>Prepare sweep environment (ADR-72): paired-only engine
+        /// <summary>Prepare sweep environment: paired-only engine
         /// preparation on the service host — loud refusals, drift resets,
         /// preservation, manifest creation — returning the validated plan.
         /// <paramref name="extractedSourceDir"/> overrides
@@ -581,7 +579,7 @@ internal static class EngineApi
         public static Task<SweepPlanView> PrepareAsync(string projectRoot, string extractedSourceDir) =>
             Host.CallAsync<SweepPrepareArgs, SweepPlanView>(EngineOps.SweepPrepare, new SweepPrepareArgs(projectRoot, extractedSourceDir));
 
-        /// <summary>Run sweep (ADR-82): execute one validated prepared plan
+        /// <summary>Run sweep: execute one validated prepared plan
         /// through the engine's scoped GUI boundary.
         /// The engine owns iteration mechanics, gates, backup/commit/restore, and
         /// controller probes/audit. The scoped boundary supplies the GUI
@@ -592,7 +590,7 @@ internal static class EngineApi
         /// set, and adoption events; engine diagnostics reach the local log writer
         /// only. <paramref name="ct"/> maps to host cancellation: the host sends an
         /// async.cancel envelope and the engine's finally-bound cleanup restores
-        /// the backup (ADR-75); sync clients use Host.CancelCurrent for such runs.</summary>
+        /// the backup.</summary>
         public static Task<SweepRunResultView> RunAsync(
             string planId, Action<string> onReport, Action<string> onStatus,
             Action<SweepProgressView> onProgress,
@@ -660,7 +658,7 @@ internal static class EngineApi
 
     }
 
-    // ---- Clear cache (spec §5.2, §5.3, M8.A2 step 2, M8.C1) ------------------
+    // ---- Clear cache ----------------------------------------------------------
     internal static class Caches
     {
         /// <summary>Read-only cache inventory for the confirmation dialog — engine-owned selectors
@@ -694,26 +692,25 @@ internal static class EngineApi
         }
     }
 
-    // ---- MCP setup (M6.B2) ---------------------------------------------------
+    // ---- MCP setup ------------------------------------------------------------
     internal static class McpSetup
     {
-        /// <summary>The paste materials: one entry per client (spec §7.3, open
-        /// questions #9/#10 resolved — all clients carry the stable cache
+        /// <summary>The paste materials: one entry per client (all clients carry the stable cache
         /// registers path), every string field already
         /// JSON-escaped by the engine — the GUI never interpolates raw
-        /// values. Glama-verified entries (N10): the GUI surfaces the
+        /// values. Glama-verified entries: the GUI surfaces the
         /// Glama profile linked to the official MCP registry.</summary>
         public static IReadOnlyList<McpClientConfigView> Build(string projectRoot, string registersRoot) =>
             Host.Call<McpSetupBuildArgs, McpClientConfigsView>(
                 EngineOps.McpSetupBuild, new McpSetupBuildArgs(projectRoot, registersRoot)).Configs;
 
-        /// <summary>The absolute Engine executable path, or empty when unresolvable (C021).</summary>
+        /// <summary>The absolute Engine executable path, or empty when unresolvable.</summary>
         public static string TryResolveCliPath() =>
             Host.Call<EmptyArgs, McpCliPathView>(
                 EngineOps.McpSetupTryResolveCliPath, new EmptyArgs()).Path;
 
         /// <summary>The machine-resolved cursor-agent shim file's
-        /// folder (spec §9) WITH a trailing separator, byte-identical to
+        /// folder WITH a trailing separator, byte-identical to
         /// .NET's Path.GetDirectoryName(...) + Path.DirectorySeparatorChar on
         /// every platform: Windows '\' via Path normalisation
         /// (the absolute resolution returns Windows-native separators —
@@ -725,14 +722,14 @@ internal static class EngineApi
             Host.Call<McpFolderArgs, McpFolderView>(
                 EngineOps.McpSetupFolderFor, new McpFolderArgs(path)).Path;
 
-        /// <summary>Service ABI 5 reference-index source-safe-first-sweep withholding lines (spec §5.8,
-        /// C021). Returns one blank line when the field-use matrix is absent
+        /// <summary>Reference-index source-safe-first-sweep withholding lines.
+        /// Returns one blank line when the field-use matrix is absent
         /// (the detection's negative branch shows no withholding paragraph); the header sits
         /// under its leading blank, then one Warning line per field that never explicitly
         /// assigns it (the engine's missing-field reason text verbatim), placed fields first
         /// (placed_p / placed_t adjacent in the meta files), both idempotent per eligibility
         /// configuration (separate requirement ledger files). Withholding signals, never
-        /// errors (N3).</summary>
+        /// errors.</summary>
         public static Task<WithholdingLinesView> WithholdingAsync(string registersRoot, string projectRoot) =>
             Host.CallAsync<McpWithholdingArgs, WithholdingLinesView>(EngineOps.McpSetupWithholding, new McpWithholdingArgs(registersRoot, projectRoot));
     }

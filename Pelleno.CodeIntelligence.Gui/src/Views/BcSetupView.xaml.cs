@@ -6,7 +6,7 @@ using Microsoft.Win32;
 
 namespace Pelleno.CodeIntelligence.Gui.Views;
 
-// The setup-evidence flow (Questions.md #68, #70) as one column of tool
+// The setup-evidence flow as one column of tool
 // buttons: bc-setup.json (verify, export path, Microsoft apps, export date,
 // preview, write) and .cci/setup/extensions.json (init from export). The
 // preview is the review gate before anything is written.

@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace Pelleno.CodeIntelligence.Gui.Views;
 
-// The full Clear history action (Questions.md #85): a progress indicator while
+// The full Clear history action: a progress indicator while
 // the stored analysis is deleted, then a closing summary with the setup sweeps
 // removed and the per-project deletion failures.
 public partial class ClearHistoryView : System.Windows.Controls.UserControl, IToolTabContent
@@ -18,7 +18,7 @@ public partial class ClearHistoryView : System.Windows.Controls.UserControl, ITo
         InitializeComponent();
     }
 
-    // The "also deletes" summary for the stored setup sweeps UnderPath would
+    // The "also deletes" summary for the stored setup sweeps forgetting would
     // remove, or empty when it would remove none (the plain message then).
     internal static string SetupSweepsConfirmation(IReadOnlyList<string> storedSetupSweeps) =>
         storedSetupSweeps.Count == 0

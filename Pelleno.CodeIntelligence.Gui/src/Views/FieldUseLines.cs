@@ -49,7 +49,7 @@ internal static class FieldUseLines
     /// <summary>Text for the status line when the engine refused to run.</summary>
     public static string Refused(string dialogText) => dialogText;
 
-    /// <summary>The compact subheader above the field grid (D5).</summary>
+    /// <summary>The compact subheader above the field grid.</summary>
     public static string Header(SetupFieldUseView v) =>
         $"Company {v.Company}{(string.IsNullOrEmpty(v.EnvironmentType) ? "" : " (" + v.EnvironmentType + ")")}, "
         + $"export {v.ExportDate}, code sweep {v.SweepId}";

@@ -5,7 +5,7 @@ using Pelleno.CodeIntelligence.Gui.Engine;
 namespace Pelleno.CodeIntelligence.Gui.Views;
 
 /// <summary>
-/// The GUI's one licence gate point (FINDING-138): the denial text comes from the application
+/// The GUI's one licence gate point: the denial text comes from the application
 /// service, and these two methods are the only places in the GUI that decide a feature may run.
 /// </summary>
 internal static class LicenseGateUi
@@ -29,7 +29,7 @@ internal static class LicenseGateUi
     }
 
     /// <summary>
-    /// EnsureLicensed plus the entitlement that capability needs (FINDING-138). A composite
+    /// EnsureLicensed plus the entitlement that capability needs. A composite
     /// feature asks once per capability it uses.
     /// </summary>
     public static bool EnsureEntitled(DependencyObject owner, string entitlement, string capability)

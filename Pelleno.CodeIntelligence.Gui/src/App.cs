@@ -2,7 +2,6 @@ using System.IO;
 using System.Diagnostics;
 using System.Windows;
 using Pelleno.CodeIntelligence.Gui.Engine;
-using static Pelleno.CodeIntelligence.Gui.Engine.EngineApi;
 
 namespace Pelleno.CodeIntelligence.Gui;
 

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace Pelleno.CodeIntelligence.Gui;
 
 /// <summary>Severity of a <see cref="LogEntry"/>, consumed by the Activity tab to tint each line.</summary>

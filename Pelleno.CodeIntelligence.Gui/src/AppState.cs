@@ -1,6 +1,4 @@
-using System.IO.Compression;
 using Pelleno.CodeIntelligence.EngineProtocol.Views;
-using Pelleno.CodeIntelligence.Gui.Engine;
 using static Pelleno.CodeIntelligence.Gui.Engine.EngineApi;
 
 namespace Pelleno.CodeIntelligence.Gui;

@@ -1,5 +1,4 @@
 using System.IO;
-using Pelleno.CodeIntelligence.EngineProtocol;
 using Pelleno.CodeIntelligence.EngineProtocol.Views;
 using Pelleno.CodeIntelligence.Gui.Engine;
 

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using Pelleno.CodeIntelligence.EngineProtocol;
 
 namespace Pelleno.CodeIntelligence.Gui.Engine;
 

@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Windows;
 using System.Windows.Navigation;
-using Pelleno.CodeIntelligence.Gui;
 
 namespace Pelleno.CodeIntelligence.Gui.Views;
 

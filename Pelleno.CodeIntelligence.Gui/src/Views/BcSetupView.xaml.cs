@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using Pelleno.CodeIntelligence.EngineProtocol.Views;
 using Microsoft.Win32;
 
 namespace Pelleno.CodeIntelligence.Gui.Views;

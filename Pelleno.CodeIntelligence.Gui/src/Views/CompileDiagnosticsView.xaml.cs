@@ -1,6 +1,4 @@
-using System.CodeDom.Compiler;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;

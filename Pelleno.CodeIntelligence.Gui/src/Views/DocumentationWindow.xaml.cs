@@ -1,11 +1,7 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace Pelleno.CodeIntelligence.Gui.Views;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Navigation;
-using Pelleno.CodeIntelligence.Gui.Engine;
 
 namespace Pelleno.CodeIntelligence.Gui.Views;
 

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime;
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Pelleno.CodeIntelligence.EngineProtocol.Views;
 using Pelleno.CodeIntelligence.Gui.Engine;

@@ -1,9 +1,7 @@
 using System.IO;
-using System.Runtime;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Pelleno.CodeIntelligence.Gui.Engine;
 using Pelleno.CodeIntelligence.EngineProtocol.Views;
